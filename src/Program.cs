@@ -135,9 +135,26 @@ namespace USB
 
     class Program
     {
+        /// <summary>
+        /// 打开 args[0] 串口(波特率 args[1]),把每行十六进制字节写入测量设备
+        /// </summary>
         static void Main(string[] args)
         {
-
+            SerialPortHY serialPort = new SerialPortHY();
+            if (!serialPort.openCOM(args[0], int.Parse(args[1]), (revBuf, length) => Console.WriteLine("数据包长度:" + length)))
+            {
+                return;
+            }
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                byte[] sendBuf = line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(x => Convert.ToByte(x, 16)).ToArray();
+                if (!serialPort.comWrite(sendBuf, sendBuf.Length))
+                {
+                    return;
+                }
+            }
+            serialPort.closeCOM();
         }
     }
 }
