@@ -74,18 +74,17 @@ public class SerialPortHYTests : IDisposable
     }
 
     [Fact]
-    public void MainSendsATypedLineAndPrintsTheEcho()
+    public async Task MainSendsATypedLineAndPrintsTheEcho()
     {
         Process program = StartProgram(port);
         program.StandardInput.WriteLine("01 02 0A");
         string received = "";
         while (received.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length < 3)
         {
-            Task<string> line = program.StandardOutput.ReadLineAsync();
-            Assert.True(line.Wait(5000));
-            if (line.Result.StartsWith("Received:"))
+            string line = await program.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(5));
+            if (line.StartsWith("Received:"))
             {
-                received += " " + line.Result.Substring("Received:".Length);
+                received += " " + line.Substring("Received:".Length);
             }
         }
         program.StandardInput.Close();
