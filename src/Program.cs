@@ -40,7 +40,7 @@ namespace USB
             com.DataBits = 8;
             com.StopBits = StopBits.One;
             com.Parity = Parity.None;
-            // The handler is attached before Open, and closeCOM detaches it again.
+            // The handler is attached before Open; a failed Open and closeCOM detach it again.
             com.DataReceived += (COM_DataReceived);
             // The timeout only limits Read calls, and the handler asks Read only for bytes already
             // buffered.
@@ -51,6 +51,7 @@ namespace USB
             }
             catch (Exception)
             {
+                com.DataReceived -= (COM_DataReceived);
                 Console.WriteLine("测量设备打开失败!");                               
                 return false;
             }
